@@ -169,7 +169,7 @@ namespace GALREVAN.FileManagementService.FileApis.Controllers
                 else
                 {
                     var backgroundJobId = BackgroundJob.Enqueue(() => _nodeImageThumbnailProcessor.GenerateThumbnailsAsync(imageUrls, thumbNailProfile));
-                    return null;
+                    return new List<string> { backgroundJobId.ToString() };
                 }
             });
             return response;

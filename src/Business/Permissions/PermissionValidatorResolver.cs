@@ -1,0 +1,10 @@
+namespace GALREVAN.FileManagementService.Business.Permissions
+{
+    public interface IPermissionValidatorResolver
+    {
+    }
+
+    public class PermissionValidatorResolver : IPermissionValidatorResolver
+    {
+    }
+}
